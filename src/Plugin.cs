@@ -475,6 +475,30 @@ internal static class Patches
 [HarmonyPatch]
 internal static class OtherPatches
 {
+    // The network manager and its prefabs exist from here on; BuildPrefab's log names this moment.
+    [HarmonyPatch(typeof(GameNetworkManager), nameof(GameNetworkManager.Start))]
+    [HarmonyPostfix]
+    private static void BuildPrefabs()
+    {
+        Registry.BuildPrefab();
+        GolfBag.Build();
+    }
+
+    // Before the round's Start, which loads the ship's saved items by their place in the list.
+    [HarmonyPatch(typeof(StartOfRound), "Awake")]
+    [HarmonyPostfix]
+    private static void RegisterBag(StartOfRound __instance) => GolfBag.RegisterItem(__instance);
+
+    // The Price setting applies when the terminal loads; the cart is listed once.
+    [HarmonyPatch(typeof(Terminal), "Start")]
+    [HarmonyPostfix]
+    private static void ListCart(Terminal __instance)
+    {
+        if (Registry.Prefab == null || __instance.buyableVehicles.Any(v => v.vehicleDisplayName == Registry.DisplayName)) return;
+        __instance.buyableVehicles = __instance.buyableVehicles.Append(new BuyableVehicle
+            { vehicleDisplayName = Registry.DisplayName, vehiclePrefab = Registry.Prefab, creditsWorth = Plugin.Price.Value }).ToArray();
+    }
+
     /// <summary>
     /// This applies to every explosion spawned while the flag is up, not only the cart's.
     /// </summary>

@@ -1,0 +1,89 @@
+// Starts the example as a player would (its own process and folder) and reads what it prints.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GolfCart.Tests;
+
+internal sealed class Peer : IDisposable
+{
+    private readonly Process _process;
+    private readonly List<string> _lines = new();
+    private int _read;
+    public readonly string Dir;
+
+    public Peer(string dir, params string[] args)
+    {
+        Dir = dir;
+        Directory.CreateDirectory(dir);
+        var start = new ProcessStartInfo("dotnet")
+        {
+            WorkingDirectory = dir, UseShellExecute = false,
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
+        foreach (string a in args) start.ArgumentList.Add(a);
+        _process = Process.Start(start)!;
+        _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add("ERR " + e.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        WaitFor("READY");
+    }
+
+    public static string NewDir() => Path.Combine(Path.GetTempPath(), "golfcart-tests", Guid.NewGuid().ToString("N"));
+
+    public static Peer Host(string dir = null, params string[] more) =>
+        new(dir ?? NewDir(), new[] { "host", "0" }.Concat(more).ToArray());
+
+    public Peer Join(params string[] more) =>
+        new(NewDir(), new[] { "join", "localhost", Port }.Concat(more).ToArray());
+
+    public string Port => All.First(l => l.Contains("listening on port")).Split(' ').Last();
+
+    public List<string> All { get { lock (_lines) return _lines.ToList(); } }
+
+    public void Send(params string[] lines)
+    {
+        foreach (string l in lines) _process.StandardInput.WriteLine(l);
+        _process.StandardInput.Flush();
+    }
+
+    /// <summary>The next line from here on that holds the text; fails after the time.</summary>
+    public string WaitFor(string text, double seconds = 30)
+    {
+        DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < end)
+        {
+            lock (_lines)
+                for (; _read < _lines.Count; _read++)
+                    if (_lines[_read].Contains(text)) return _lines[_read++];
+            Thread.Sleep(20);
+        }
+        throw new Xunit.Sdk.XunitException($"no '{text}' in:\n" + string.Join("\n", All.TakeLast(60)));
+    }
+
+    /// <summary>Every line printed from here on until the text.</summary>
+    public List<string> Until(string text, params string[] send)
+    {
+        int from;
+        lock (_lines) from = _read = _lines.Count;
+        Send(send);
+        WaitFor(text);
+        lock (_lines) return _lines.Skip(from).Take(_read - from).ToList();
+    }
+
+    public List<string> Show() => Until("END", "show");
+
+    public void Dispose()
+    {
+        try { Send("quit"); if (!_process.WaitForExit(5000)) _process.Kill(true); }
+        catch (Exception) { }
+    }
+}
