@@ -81,6 +81,22 @@ internal sealed class Peer : IDisposable
 
     public List<string> Show() => Until("END", "show");
 
+    /// <summary>The first line of the show that starts with the text.</summary>
+    public string Line(string start) => Show().First(l => l.TrimStart().StartsWith(start));
+
+    /// <summary>The word after the key in a show line; a position comes back as "(x, y, z)".</summary>
+    public static string Value(string line, string key)
+    {
+        string rest = line.Substring(line.IndexOf(" " + key + " ") + key.Length + 2);
+        return rest.StartsWith("(") ? rest.Substring(0, rest.IndexOf(')') + 1) : rest.Split(' ')[0];
+    }
+
+    public static float Number(string line, string key) =>
+        float.Parse(Value(line, key), System.Globalization.CultureInfo.InvariantCulture);
+
+    public static float[] Position(string line, string key = "pos") =>
+        Value(line, key).Trim('(', ')').Split(", ").Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+
     public void Dispose()
     {
         try { Send("quit"); if (!_process.WaitForExit(5000)) _process.Kill(true); }

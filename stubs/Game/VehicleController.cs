@@ -90,13 +90,13 @@ public class VehicleController : NetworkBehaviour
             if (switchGearsBoostEnabled && drivePedalPressed) mainRigidbody.AddForce(transform.forward * mainRigidbody.mass * 2f, ForceMode.Impulse);
             switchGearsBoostEnabled = false;
             GetVehicleInput();
-            bool moving = ignitionStarted && drivePedalPressed && gear != CarGearShift.Park;
-            float motor = moving ? (gear == CarGearShift.Reverse ? -800f : 1200f) : 0f;
-            float brake = brakePedalPressed || gear == CarGearShift.Park ? 2000f : 0f;
-            foreach (WheelCollider w in Wheels) { w.motorTorque = motor; w.brakeTorque = brake; }
             FrontLeftWheel.steerAngle = FrontRightWheel.steerAngle = steeringInput * 25f;
             if (ignitionStarted && drivePedalPressed && gear == CarGearShift.Park) SetInternalStress(1f);
         }
+        bool driven = localPlayerInControl && !carDestroyed;
+        float motor = driven && ignitionStarted && drivePedalPressed && gear != CarGearShift.Park ? (gear == CarGearShift.Reverse ? -800f : 1200f) : 0f;
+        float brake = !driven || brakePedalPressed || gear == CarGearShift.Park ? 2000f : 0f;
+        foreach (WheelCollider w in Wheels) { w.motorTorque = motor; w.brakeTorque = brake; }
 
         if (honkingHorn && !hornAudio.isPlaying) hornAudio.Play();
         else if (!honkingHorn && hornAudio.isPlaying) hornAudio.Stop();
@@ -107,7 +107,6 @@ public class VehicleController : NetworkBehaviour
     {
         drivePedalPressed = moveInputVector.y > 0.1f;
         brakePedalPressed = moveInputVector.y < -0.1f;
-        steeringInput = Mathf.Clamp(moveInputVector.x, -1f, 1f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
