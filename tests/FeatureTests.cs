@@ -40,19 +40,20 @@ public class FeatureTests
     public void The_horn_honks_while_its_key_is_held_and_lures_at_once_and_every_second()
     {
         using Peer host = Host();
-        List<string> Honk(string seconds) => host.Until("END", "key h down", "wait " + seconds, "show", "key h up");
+        (int, string) Honk(params string[] send)
+        {
+            List<string> lines = host.Until("END", send.Append("show").ToArray());
+            Assert.All(lines.Where(l => l.StartsWith("NOISE")), l => Assert.StartsWith("NOISE: range 40.00 at", l));
+            return (lines.Count(l => l.StartsWith("NOISE")), Value(lines.Single(l => l.StartsWith("VEHICLE")), "horn"));
+        }
         host.Send("credits 600", "buy golf cart");
-        List<string> idle = Honk("1.5");
-        Assert.Contains(" horn false ", idle.Single(l => l.StartsWith("VEHICLE")));
+        Assert.Equal((0, "false"), Honk("key h down", "wait 1.5"));
+        host.Send("key h up");
         Driving(host);
-        List<string> held = Honk("2.5");
-        Assert.Equal(3, held.Count(l => l.StartsWith("NOISE: range 40.00 at")));
-        Assert.Contains(" horn true ", held.Single(l => l.StartsWith("VEHICLE")));
-        Assert.Contains(" horn false ", host.Until("END", "wait 1.5", "show").Single(l => l.StartsWith("VEHICLE")));
+        Assert.Equal((3, "true"), Honk("key h down", "wait 2.5"));
+        Assert.Equal((0, "false"), Honk("key h up", "wait 1.5"));
         Assert.Equal("MENU: horn lure off", Menu(host, "Horn lures dogs off"));
-        List<string> quiet = Honk("1.5");
-        Assert.Contains(" horn true ", quiet.Single(l => l.StartsWith("VEHICLE")));
-        Assert.DoesNotContain(host.All, l => l.StartsWith("NOISE") && !held.Contains(l));
+        Assert.Equal((0, "true"), Honk("key h down", "wait 1.5"));
     }
 
     [Fact]
@@ -82,7 +83,7 @@ public class FeatureTests
     {
         using Peer host = Host();
         Assert.Equal("MENU: no cart out", Menu(host, "Repair golf cart"));
-        host.Send("land", "menu Spawn golf cart at the ship", "wait 0.1", "damage 10");
+        host.Until("DAMAGE", "land", "menu Spawn golf cart at the ship", "wait 0.1", "damage 10");
         Assert.Equal("MENU: golf cart repaired", Menu(host, "Repair golf cart"));
         Assert.Equal(30f, Number(host.Line("VEHICLE"), "hp"));
         host.Send("cart 0 0 -30 0 90");
