@@ -75,7 +75,7 @@ public class CartTests
     public void A_new_cart_comes_with_a_bag_on_its_basket_floor()
     {
         using Peer host = WithCart();
-        Assert.Equal("ITEM #2 Company golf bag pos (0.00, 0.70, -25.00) parent PhysicsRegion held - inShip false",
+        Assert.Equal("ITEM #2 Company golf bag pos (0.00, 0.70, -25.00) parent PhysicsRegion held - inShip false yaw 180.00",
             host.Line("ITEM"));
     }
 

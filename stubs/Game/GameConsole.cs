@@ -227,7 +227,7 @@ public static class GameConsole
         }
         foreach (GrabbableObject g in Obj.FindObjectsOfType<GrabbableObject>())
             o.Append($"\nITEM #{g.NetworkObjectId} {g.itemProperties.itemName} pos {g.transform.position} parent {(g.transform.parent != null ? g.transform.parent.name : "-")}")
-             .Append($" held {(g.isHeld ? Slot(g.playerHeldBy) : "-")} inShip {B(g.isInShipRoom)}");
+             .Append($" held {(g.isHeld ? Slot(g.playerHeldBy) : "-")} inShip {B(g.isInShipRoom)} yaw {F(g.transform.eulerAngles.y)}");
         foreach (EnemyAI e in Obj.FindObjectsOfType<EnemyAI>())
             o.Append($"\nENEMY #{e.NetworkObjectId} {e.enemyType.enemyName} pos {e.transform.position} stun {F(e.stunNormalizedTimer)}");
         return o.Append("\nEND").ToString();

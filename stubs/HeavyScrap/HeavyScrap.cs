@@ -40,7 +40,6 @@ namespace HeavyScrap
                 .SetValue(networkObject, BitConverter.ToUInt32(MD5.HashData(Encoding.UTF8.GetBytes("HeavyScrap.HeavyCrate")), 0));
             var box = go.AddComponent<BoxCollider>();
             box.size = new Vector3(1f, 0.8f, 1.6f);
-            box.center = new Vector3(0f, 0.4f, 0f);
             Item item = ScriptableObject.CreateInstance<Item>();
             item.name = "HeavyCrate";
             item.itemName = "Heavy crate";
