@@ -119,6 +119,9 @@ public class CartTests
         cart = host.Line("VEHICLE");
         // maxTorque = 1000 kg × (10 / 2.5) × 0.36 / 4 × 1.6 = 576, ramping at 1.5 × 576 a second.
         Assert.Equal(("Park", "true", 432f, 1.5f), (Value(cart, "gear"), Value(cart, "drive"), Number(cart, "motor"), Number(cart, "steer")));
+        host.Send("key t", "wait 0.1");
+        host.WaitFor("TIP: Golf Cart: The turbo doesn't fit the golf cart.");
+        Assert.Equal(0f, Number(host.Line("VEHICLE"), "stress"));
         host.Send("speed 8", "wait 0.3");
         Assert.Equal(384f, Number(host.Line("VEHICLE"), "motor"));
         host.Send("speed 20", "wait 0.05");

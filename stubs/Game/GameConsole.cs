@@ -217,7 +217,7 @@ public static class GameConsole
              .Append($" steer {F(v.steeringInput)} speed {F(Vector3.Dot(rb.velocity, t.forward))} force {rb.force} kinematic {B(rb.isKinematic)}")
              .Append($" ignition {B(v.ignitionStarted)} horn {B(v.honkingHorn)} lights {(hl != null && hl.activeSelf ? "on" : "off")}")
              .Append($" lamp {(l == null ? "-" : hd != null ? F(hd.intensity) + "/" + F(hd.range) : F(l.intensity) + "/" + F(l.range))}")
-             .Append($" magnet {B(v.magnetedToShip)} destroyed {B(v.carDestroyed)} driver {Slot(v.currentDriver)}")
+             .Append($" stress {F(v.internalStress)} magnet {B(v.magnetedToShip)} destroyed {B(v.carDestroyed)} driver {Slot(v.currentDriver)}")
              .Append($" grip {F(fl.forwardFriction.stiffness)}/{F(fl.sidewaysFriction.stiffness)}");
             foreach (InteractTrigger it in v.GetComponentsInChildren<InteractTrigger>())
             {

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 public enum CarGearShift { Park = 1, Reverse = 2, Drive = 3 }
 
@@ -52,13 +53,20 @@ public class VehicleController : NetworkBehaviour
     private static PlayerControllerB Local => GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
     private WheelCollider[] Wheels => new[] { FrontLeftWheel, FrontRightWheel, BackLeftWheel, BackRightWheel };
 
+    private InputAction _turbo;
+
     private void Awake()
     {
+        _turbo = new InputAction("Turbo", InputActionType.Button, "<Keyboard>/t");
+        _turbo.performed += _ => { if (localPlayerInControl) AddTurboBoost(); };
+        _turbo.Enable();
         driverSeatTrigger.onInteract.AddListener(p => { if (p == Local) TakeControlOfVehicle(); });
         driverSeatTrigger.onCancelAnimation.AddListener(p => { if (localPlayerInControl) LoseControlOfVehicle(); Exit(p, driverSideExitPoints); });
         passengerSeatTrigger.onInteract.AddListener(SetPassengerInCar);
         passengerSeatTrigger.onCancelAnimation.AddListener(p => { if (localPlayerInPassengerSeat) OnPassengerExit(); Exit(p, passengerSideExitPoints); });
     }
+
+    private void OnDestroy() => _turbo.Disable();
 
     public override void OnNetworkSpawn() => hasBeenSpawned = true;
 
