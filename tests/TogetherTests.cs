@@ -42,6 +42,10 @@ public class TogetherTests
         Assert.Contains("GolfCartRearSeat0 closed", Line(host.Until("END", "wait 0.5", "show"), "TRIGGER GolfCartRearSeat0"));
         a.Until("AT", "go 0 0 -30");
         Assert.Contains("GolfCartRearSeat0 open", Line(host.Until("END", "wait 1", "show"), "TRIGGER GolfCartRearSeat0"));
+        b.Until("USE GolfCartRearSeat1", "go 0 0 -24", "use GolfCartRearSeat1");
+        Assert.Contains("GolfCartRearSeat1 closed", Line(host.Until("END", "wait 0.5", "show"), "TRIGGER GolfCartRearSeat1"));
+        b.Dispose();
+        Assert.Contains("GolfCartRearSeat1 open", Line(host.Until("END", "wait 1", "show"), "TRIGGER GolfCartRearSeat1"));
     }
 
     [Fact]

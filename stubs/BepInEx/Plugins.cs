@@ -27,7 +27,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -38,11 +37,8 @@ namespace BepInEx
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException(GetType() + " has no [BepInPlugin]");
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine("BepInEx", "config", meta.GUID + ".cfg"), false, meta);
-            if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out PluginInfo info)) info = new PluginInfo { Metadata = meta };
-            info.Instance = this;
-            Info = info;
+            if (Chainloader.PluginInfos.TryGetValue(meta.GUID, out PluginInfo info)) info.Instance = this;
         }
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }
@@ -59,7 +55,7 @@ namespace BepInEx.Bootstrap
             foreach (Type t in pluginTypes)
             {
                 BepInPlugin meta = t.GetCustomAttribute<BepInPlugin>() ?? throw new ArgumentException(t + " has no [BepInPlugin]");
-                PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
+                PluginInfos[meta.GUID] = new PluginInfo();
                 new GameObject(meta.Name).AddComponent(t);
             }
         }
@@ -74,8 +70,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
-        public void LogMessage(object data) => Write("Message", data);
         private void Write(string level, object data)
         {
             Console.Out.WriteLine($"[{level,-7}:{SourceName}] {data}");

@@ -20,8 +20,6 @@ public class InteractTrigger : NetworkBehaviour
     public InteractEvent onInteract = new(), onInteractEarly = new(), onInteractEarlyOtherClients = new(), onStopInteract = new(), onCancelAnimation = new();
     private float cooldownUntil;
 
-    public void Interact(PlayerControllerB player) => TryInteract(player);
-
     public bool TryInteract(PlayerControllerB player)
     {
         if (player == null || !interactable || Time.time < cooldownUntil
@@ -32,7 +30,6 @@ public class InteractTrigger : NetworkBehaviour
         {
             player.currentTriggerInAnimationWith = this;
             player.inSpecialInteractAnimation = true;
-            player.inVehicleAnimation = setVehicleAnimation;
             if (playerPositionNode != null) player.transform.SetPositionAndRotation(playerPositionNode.position, playerPositionNode.rotation);
         }
         onInteract.Invoke(player);
@@ -44,8 +41,6 @@ public class PlayerPhysicsRegion : MonoBehaviour
 {
     public Transform physicsTransform;
     public Collider physicsCollider, itemDropCollider;
-    public NetworkObject parentNetworkObject;
-    public bool allowDroppingItems = true;
 }
 
 public static class CruiserPrefab
@@ -108,7 +103,7 @@ public static class CruiserPrefab
         var w = Part(name, parent, x, y, z).AddComponent<WheelCollider>();
         w.radius = radius;
         w.suspensionDistance = 0.3f;
-        w.suspensionSpring = new JointSpring { spring = 35000f, damper = 4500f, targetPosition = 0.5f };
+        w.suspensionSpring = new JointSpring { spring = 35000f, targetPosition = 0.5f };
         return w;
     }
 
@@ -167,7 +162,6 @@ public static class CruiserPrefab
         vc.physicsRegion.physicsTransform = region.transform;
         vc.physicsRegion.physicsCollider = Box(Part("RegionCollider", region.transform, 0f, 0.3f, 0f), 2.2f, 1.6f, 2f);
         vc.physicsRegion.itemDropCollider = Box(Part("ItemDropCollider", region.transform, 0f, 0f, 0f), 2.2f, 1f, 2f);
-        vc.physicsRegion.parentNetworkObject = no;
 
         vc.headlightsContainer = Lamps("HeadLights", root, 1f, 3f, 300f, 40f, -0.8f, 0.8f);
         vc.headlightsContainer.SetActive(false);

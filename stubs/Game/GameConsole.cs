@@ -82,8 +82,7 @@ public static class GameConsole
             case "drop": return Drop(me, round);
             case "go":
                 me.currentTriggerInAnimationWith = null;
-                me.inSpecialInteractAnimation = me.inVehicleAnimation = false;
-                me.physicsParent = null;
+                me.inSpecialInteractAnimation = false;
                 me.TeleportPlayer(V(w, 1), w.Length > 4, w.Length > 4 ? F(w[4]) : 0f);
                 return $"AT {me.transform.position}";
             case "cart":

@@ -10,13 +10,13 @@ namespace GameNetcodeStuff
     public class PlayerControllerB : MonoBehaviour
     {
         public ulong playerClientId;
-        public bool isPlayerControlled, isPlayerDead, isInsideFactory, isTypingChat, inTerminalMenu, inSpecialInteractAnimation, inVehicleAnimation;
+        public bool isPlayerControlled, isPlayerDead, isInsideFactory, isTypingChat, inTerminalMenu, inSpecialInteractAnimation;
         public QuickMenuManager quickMenuManager;
         public Camera gameplayCamera;
         public Animator playerBodyAnimator;
         public Vector3 externalForces;
         public InteractTrigger currentTriggerInAnimationWith;
-        public Transform physicsParent, serverItemHolder;
+        public Transform serverItemHolder;
         public GrabbableObject currentlyHeldObjectServer;
         private float _nextSend;
 
@@ -24,7 +24,7 @@ namespace GameNetcodeStuff
         {
             InteractTrigger t = currentTriggerInAnimationWith;
             currentTriggerInAnimationWith = null;
-            inSpecialInteractAnimation = inVehicleAnimation = false;
+            inSpecialInteractAnimation = false;
             if (t != null) t.onCancelAnimation.Invoke(this);
         }
 

@@ -41,7 +41,7 @@ public class VehicleController : NetworkBehaviour
     public float steeringInput, magnetTime;
     public Vector3 averageVelocity, syncedPosition;
     public bool hasBeenSpawned, inDropshipAnimation, localPlayerInControl, localPlayerInPassengerSeat;
-    public PlayerControllerB currentDriver, currentPassenger;
+    public PlayerControllerB currentDriver;
 
     [SerializeField] private string[] carTooltips = { "Gas pedal: [W]", "Brake: [S]", "Steer: [A] [D]" };
     [SerializeField] private MeshRenderer leftWheelMesh, rightWheelMesh, backLeftWheelMesh, backRightWheelMesh;
@@ -98,7 +98,6 @@ public class VehicleController : NetworkBehaviour
             if (switchGearsBoostEnabled && drivePedalPressed) mainRigidbody.AddForce(transform.forward * mainRigidbody.mass * 2f, ForceMode.Impulse);
             switchGearsBoostEnabled = false;
             GetVehicleInput();
-            FrontLeftWheel.steerAngle = FrontRightWheel.steerAngle = steeringInput * 25f;
             if (ignitionStarted && drivePedalPressed && gear == CarGearShift.Park) SetInternalStress(1f);
         }
         bool driven = localPlayerInControl && !carDestroyed;
@@ -147,7 +146,6 @@ public class VehicleController : NetworkBehaviour
 
     public void SetPassengerInCar(PlayerControllerB player)
     {
-        currentPassenger = player;
         if (player != Local) return;
         localPlayerInPassengerSeat = true;
         SetVehicleCollisionForPlayer(false, player);
@@ -157,18 +155,15 @@ public class VehicleController : NetworkBehaviour
     public void OnPassengerExit()
     {
         localPlayerInPassengerSeat = false;
-        currentPassenger = null;
     }
 
     private void Exit(PlayerControllerB player, Transform[] exits)
     {
         SetVehicleCollisionForPlayer(true, player);
-        player.physicsParent = null;
         player.TeleportPlayer(exits[0].position);
     }
 
-    public void SetPlayerInCar(PlayerControllerB player) =>
-        player.physicsParent = physicsRegion != null ? physicsRegion.physicsTransform : transform;
+    public void SetPlayerInCar(PlayerControllerB player) { }
 
     public void SetVehicleCollisionForPlayer(bool setEnabled, PlayerControllerB player)
     {
@@ -222,7 +217,7 @@ public class VehicleController : NetworkBehaviour
         if (local != null && (localPlayerInControl || localPlayerInPassengerSeat)) local.CancelSpecialTriggerAnimations();
         if (localPlayerInControl) LoseControlOfVehicle();
         if (localPlayerInPassengerSeat) OnPassengerExit();
-        currentDriver = currentPassenger = null;
+        currentDriver = null;
         driverSeatTrigger.interactable = passengerSeatTrigger.interactable = false;
     }
 

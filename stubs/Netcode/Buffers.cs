@@ -32,7 +32,6 @@ namespace Unity.Netcode
         public void WriteValueSafe(byte v) => Take(1)[0] = v;
         public void WriteValueSafe(int v) => BinaryPrimitives.WriteInt32LittleEndian(Take(4), v);
         public void WriteValueSafe(uint v) => BinaryPrimitives.WriteUInt32LittleEndian(Take(4), v);
-        public void WriteValueSafe(long v) => BinaryPrimitives.WriteInt64LittleEndian(Take(8), v);
         public void WriteValueSafe(ulong v) => BinaryPrimitives.WriteUInt64LittleEndian(Take(8), v);
         public void WriteValueSafe(float v) => BinaryPrimitives.WriteSingleLittleEndian(Take(4), v);
         public void WriteValueSafe(Vector3 v) { WriteValueSafe(v.x); WriteValueSafe(v.y); WriteValueSafe(v.z); }
@@ -52,13 +51,12 @@ namespace Unity.Netcode
         public void Dispose() { }
     }
 
-    public sealed class FastBufferReader : IDisposable
+    public sealed class FastBufferReader
     {
         private readonly byte[] _buf;
 
         internal FastBufferReader(byte[] data) { _buf = data; }
 
-        public int Length => _buf.Length;
         public int Position { get; private set; }
 
         public bool TryBeginRead(int bytes) => Position + bytes <= _buf.Length;
@@ -74,7 +72,6 @@ namespace Unity.Netcode
         public void ReadValueSafe(out byte v) => v = Take(1)[0];
         public void ReadValueSafe(out int v) => v = BinaryPrimitives.ReadInt32LittleEndian(Take(4));
         public void ReadValueSafe(out uint v) => v = BinaryPrimitives.ReadUInt32LittleEndian(Take(4));
-        public void ReadValueSafe(out long v) => v = BinaryPrimitives.ReadInt64LittleEndian(Take(8));
         public void ReadValueSafe(out ulong v) => v = BinaryPrimitives.ReadUInt64LittleEndian(Take(8));
         public void ReadValueSafe(out float v) => v = BinaryPrimitives.ReadSingleLittleEndian(Take(4));
 
@@ -99,8 +96,6 @@ namespace Unity.Netcode
         }
 
         internal byte[] ReadBytes() { ReadValueSafe(out int n); return Take(n).ToArray(); }
-
-        public void Dispose() { }
     }
 
     public interface IReaderWriter { }
@@ -114,13 +109,8 @@ namespace Unity.Netcode
         public bool IsReader => _r != null;
         public bool IsWriter => _r == null;
         public void SerializeValue(ref byte v) { if (IsReader) _r.ReadValueSafe(out v); else _w.WriteValueSafe(v); }
-        public void SerializeValue(ref bool v) { if (IsReader) _r.ReadValueSafe(out v); else _w.WriteValueSafe(v); }
-        public void SerializeValue(ref int v) { if (IsReader) _r.ReadValueSafe(out v); else _w.WriteValueSafe(v); }
-        public void SerializeValue(ref uint v) { if (IsReader) _r.ReadValueSafe(out v); else _w.WriteValueSafe(v); }
         public void SerializeValue(ref ulong v) { if (IsReader) _r.ReadValueSafe(out v); else _w.WriteValueSafe(v); }
-        public void SerializeValue(ref float v) { if (IsReader) _r.ReadValueSafe(out v); else _w.WriteValueSafe(v); }
         public void SerializeValue(ref Vector3 v) { if (IsReader) _r.ReadValueSafe(out v); else _w.WriteValueSafe(v); }
         public void SerializeValue(ref Quaternion v) { if (IsReader) _r.ReadValueSafe(out v); else _w.WriteValueSafe(v); }
-        public void SerializeValue(ref string v) { if (IsReader) _r.ReadValueSafe(out v); else _w.WriteValueSafe(v); }
     }
 }

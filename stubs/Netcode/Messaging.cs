@@ -42,11 +42,6 @@ namespace Unity.Netcode
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
             => _manager.SendNamed(messageName, clientId, messageStream.ToArray());
 
-        public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-        {
-            foreach (ulong id in clientIds) SendNamedMessage(messageName, id, messageStream, networkDelivery);
-        }
-
         internal void Receive(ulong sender, string name, byte[] body)
         {
             if (_handlers.TryGetValue(name, out HandleNamedMessageDelegate handler)) handler(sender, new FastBufferReader(body));

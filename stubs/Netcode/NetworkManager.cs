@@ -44,10 +44,7 @@ namespace Unity.Netcode
         public IReadOnlyList<ulong> ConnectedClientsIds => _ids;
         public ulong LocalClientId { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsHost => IsServer;
-        public bool IsClient => IsListening;
         public bool IsListening { get; private set; }
-        public bool IsConnectedClient { get; private set; }
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
@@ -111,7 +108,7 @@ namespace Unity.Netcode
         {
             _session++;
             IsListening = true;
-            IsServer = IsConnectedClient = host;
+            IsServer = host;
             LocalClientId = 0;
             _ids.Clear();
             if (host) _ids.Add(0);
@@ -123,7 +120,7 @@ namespace Unity.Netcode
         {
             if (!IsListening) return;
             _session++;
-            IsListening = IsServer = IsConnectedClient = false;
+            IsListening = IsServer = false;
             _listener?.Stop();
             foreach (Conn c in _clients.Values.Append(_host)) c?.Tcp.Close();
             (_listener, _host, LocalClientId, CustomMessagingManager) = (null, null, 0, null);
@@ -196,7 +193,6 @@ namespace Unity.Netcode
                 LocalClientId = id;
                 _ids.Clear();
                 _ids.Add(id);
-                IsConnectedClient = true;
                 OnClientConnectedCallback?.Invoke(id);
             }
             else if (kind == SpawnMsg) ClientSpawn(r);

@@ -17,8 +17,6 @@ namespace Unity.Netcode
 
         public void Spawn(bool destroyWithScene = false) => Manager().Spawn(this);
 
-        public void Despawn(bool destroy = true) => Manager().Despawn(this, destroy, false);
-
         private NetworkManager Manager()
         {
             NetworkManager m = NetworkManager;
@@ -52,12 +50,9 @@ namespace Unity.Netcode
         }
 
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public bool IsOwner { get { NetworkObject o = NetworkObject; return o != null && o.IsOwner; } }
         public bool IsSpawned { get { NetworkObject o = NetworkObject; return o != null && o.IsSpawned; } }
         public ulong NetworkObjectId { get { NetworkObject o = NetworkObject; return o != null ? o.NetworkObjectId : 0; } }
-        public ulong OwnerClientId { get { NetworkObject o = NetworkObject; return o != null ? o.OwnerClientId : 0; } }
 
         public virtual void OnNetworkSpawn() { }
         public virtual void OnNetworkDespawn() { }

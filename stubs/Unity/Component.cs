@@ -10,10 +10,7 @@ public class Component : Object
     public GameObject gameObject { get; internal set; }
     public Transform transform => gameObject.transform;
     public override string name { get => gameObject.name; set => gameObject.name = value; }
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-    public bool CompareTag(string tag) => gameObject.CompareTag(tag);
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => gameObject.GetComponent(type);
     public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
     public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -55,36 +52,17 @@ public class MonoBehaviour : Behaviour
         return c;
     }
 
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-
     public void StopAllCoroutines()
     {
         foreach (var c in EngineLoop.coroutines) if (c.owner == (object)this) c.done = true;
     }
 }
 
-public class YieldInstruction { }
-
-public sealed class Coroutine : YieldInstruction
+public sealed class Coroutine
 {
     internal MonoBehaviour owner;
     internal readonly Stack<IEnumerator> stack = new();
     internal object wait;
     internal int frame;
-    internal double until;
     internal bool done;
-}
-
-public sealed class WaitForSeconds : YieldInstruction
-{
-    internal readonly float seconds;
-    public WaitForSeconds(float seconds) => this.seconds = seconds;
-}
-
-public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-public sealed class WaitUntil
-{
-    internal readonly Func<bool> predicate;
-    public WaitUntil(Func<bool> predicate) => this.predicate = predicate;
 }

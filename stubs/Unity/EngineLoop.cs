@@ -14,7 +14,6 @@ public static class Time
     public static float time => (float)now;
     public static float deltaTime { get; internal set; } = 1f / 60f;
     public static float fixedDeltaTime => 1f / 60f;
-    public static float unscaledDeltaTime => deltaTime;
     public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
     public static int frameCount { get; internal set; }
 }
@@ -33,9 +32,8 @@ public static class EngineLoop
         foreach (var rb in GameObject.all.ToArray().SelectMany(g => g.components.OfType<Rigidbody>())) rb.force = Vector3.zero;
         Pass("FixedUpdate");
         Pass("Update");
-        Coroutines(false);
+        Coroutines();
         Pass("LateUpdate");
-        Coroutines(true);
         Object.FlushDestroyQueue();
     }
 
@@ -61,16 +59,14 @@ public static class EngineLoop
         catch (TargetInvocationException e) { Console.Error.WriteLine($"{type.Name}.{method} on '{b.gameObject.name}': {e.InnerException}"); }
     }
 
-    static void Coroutines(bool endOfFrame)
+    static void Coroutines()
     {
         foreach (var c in coroutines.ToArray())
         {
             if (c.done) continue;
             if (c.owner.destroyed || !c.owner.gameObject.activeInHierarchy) { c.done = true; continue; }
-            if (c.frame <= Time.frameCount && (c.wait is WaitForEndOfFrame) == endOfFrame && c.wait switch
+            if (c.frame <= Time.frameCount && c.wait switch
                 {
-                    WaitForSeconds => Time.now >= c.until - 1e-6,
-                    WaitUntil u => u.predicate(),
                     Coroutine inner => inner.done,
                     _ => true
                 })
@@ -95,8 +91,7 @@ public static class EngineLoop
             if (y is System.Collections.IEnumerator inner) { c.stack.Push(inner); continue; }
             if (y is Coroutine co && co.done) continue;
             c.wait = y;
-            c.frame = Time.frameCount + (y is WaitForEndOfFrame ? 0 : 1);
-            if (y is WaitForSeconds w) c.until = Time.now + w.seconds;
+            c.frame = Time.frameCount + 1;
             return;
         }
         c.done = true;

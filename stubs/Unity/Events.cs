@@ -4,19 +4,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Events;
 
-public delegate void UnityAction();
 public delegate void UnityAction<T0>(T0 arg0);
 
 [Serializable]
 public abstract class UnityEventBase { }
-
-[Serializable]
-public class UnityEvent : UnityEventBase
-{
-    readonly List<UnityAction> calls = new();
-    public void AddListener(UnityAction call) => calls.Add(call);
-    public void Invoke() { foreach (var c in calls.ToArray()) c(); }
-}
 
 [Serializable]
 public class UnityEvent<T0> : UnityEventBase

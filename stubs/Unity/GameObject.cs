@@ -13,7 +13,6 @@ public sealed class GameObject : Object
 
     public Transform transform { get; }
     public int layer { get; set; }
-    public string tag { get; set; } = "Untagged";
 
     public GameObject(string name)
     {
@@ -22,12 +21,7 @@ public sealed class GameObject : Object
         components.Add(transform);
         all.Add(this);
     }
-    public GameObject(string name, params Type[] components) : this(name)
-    {
-        foreach (var t in components) AddComponent(t);
-    }
 
-    public bool CompareTag(string tag) => this.tag == tag;
     public bool activeSelf => activeSelfRaw;
     public bool activeInHierarchy => activeSelfRaw && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -70,7 +64,6 @@ public sealed class GameObject : Object
     }
 
     public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-    public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
     public T[] GetComponents<T>() => components.OfType<T>().ToArray();
     public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();

@@ -15,14 +15,12 @@ namespace UnityEngine.InputSystem
     public sealed class InputAction
     {
         readonly List<InputBinding> _bindings = new();
-        public string name { get; }
         public IReadOnlyList<InputBinding> bindings => _bindings;
         public bool enabled { get; private set; }
         public event Action<CallbackContext> started, performed, canceled;
 
         public InputAction(string name = null, InputActionType type = default, string binding = null)
         {
-            this.name = name;
             if (!string.IsNullOrEmpty(binding)) _bindings.Add(new InputBinding { path = binding });
         }
 
@@ -38,15 +36,12 @@ namespace UnityEngine.InputSystem
 
         internal void Press(bool down)
         {
-            var ctx = new CallbackContext { action = this };
+            var ctx = new CallbackContext();
             if (down) { started?.Invoke(ctx); performed?.Invoke(ctx); }
             else canceled?.Invoke(ctx);
         }
 
-        public struct CallbackContext
-        {
-            public InputAction action { get; internal set; }
-        }
+        public struct CallbackContext { }
     }
 
     public sealed class InputActionMap

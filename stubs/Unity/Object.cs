@@ -18,15 +18,12 @@ public class Object
 
     public virtual string name { get => _name; set => _name = value; }
     public HideFlags hideFlags { get; set; }
-    public int GetInstanceID() => _id;
     public override int GetHashCode() => _id;
     public override bool Equals(object o) => o is Object b ? this == b : o == null && !Alive(this);
-    public override string ToString() => $"{name} ({GetType().Name})";
 
     static bool Alive(Object o) => o is not null && !o.destroyed;
     public static bool operator ==(Object a, Object b) => Alive(a) && Alive(b) ? ReferenceEquals(a, b) : Alive(a) == Alive(b);
     public static bool operator !=(Object a, Object b) => !(a == b);
-    public static implicit operator bool(Object o) => Alive(o);
 
     public static void DontDestroyOnLoad(Object target) { }
 
@@ -79,11 +76,6 @@ public class Object
     public static T[] FindObjectsOfType<T>() where T : Object =>
         GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
 
-    public static Object Instantiate(Object original) => Clone(original, null, false, null, default);
-    public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null, default);
-    public static Object Instantiate(Object original, Transform parent, bool worldPositionStays) => Clone(original, parent, worldPositionStays, null, default);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, false, position, rotation);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, false, position, rotation);
     public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null, default);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null, default);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null, default);
@@ -124,7 +116,7 @@ public class Object
 
     static GameObject CopyTree(GameObject src, Dictionary<object, Object> map)
     {
-        var g = new GameObject(src.name) { layer = src.layer, tag = src.tag };
+        var g = new GameObject(src.name) { layer = src.layer };
         g.activeSelfRaw = src.activeSelf;
         Transform t = g.transform, st = src.transform;
         map[src] = g; map[st] = t;

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (not the real engine): colliders, rigidbodies, layers and ray queries against boxes and spheres (no simulation).
-using System;
+// Stand-in for the Unity engine (not the real engine): colliders, rigidbodies, layers and ray queries against boxes (no simulation).
 using System.Collections.Generic;
 using Q = UnityEngine.QueryTriggerInteraction;
 
@@ -7,7 +6,6 @@ namespace UnityEngine;
 
 public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
 public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
 
 public class PhysicMaterial : Object { }
 
@@ -68,64 +66,26 @@ public class BoxCollider : Collider
     }
 }
 
-public class SphereCollider : Collider
-{
-    public Vector3 center;
-    public float radius = 0.5f;
-    private float WorldRadius { get { Vector3 s = transform.lossyScale; return radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z)); } }
-    public override Bounds bounds => new(transform.TransformPoint(center), Vector3.one * (2f * WorldRadius));
-    public override Vector3 ClosestPoint(Vector3 position)
-    {
-        Vector3 c = transform.TransformPoint(center), v = position - c;
-        return v.magnitude <= WorldRadius ? position : c + v.normalized * WorldRadius;
-    }
-    internal override float Enter(Vector3 origin, Vector3 dir, out Vector3 normal)
-    {
-        Vector3 c = transform.TransformPoint(center), oc = origin - c;
-        float r = WorldRadius, b = Vector3.Dot(oc, dir), q = oc.sqrMagnitude - r * r, disc = b * b - q;
-        normal = default;
-        if (q <= 0f || disc < 0f) return -1f;
-        float t = -b - Mathf.Sqrt(disc);
-        if (t < 0f) return -1f;
-        normal = (origin + dir * t - c).normalized;
-        return t;
-    }
-}
-
-public struct JointSpring { public float spring, damper, targetPosition; }
-public struct WheelFrictionCurve { public float extremumSlip, extremumValue, asymptoteSlip, asymptoteValue, stiffness; }
+public struct JointSpring { public float spring, targetPosition; }
+public struct WheelFrictionCurve { public float stiffness; }
 
 public class WheelCollider : Collider
 {
-    public float radius = 0.5f, suspensionDistance = 0.3f, mass = 20f, wheelDampingRate = 0.25f;
-    public float motorTorque, brakeTorque, steerAngle;
+    public float radius = 0.5f, suspensionDistance = 0.3f;
+    public float motorTorque, brakeTorque;
     public Vector3 center;
-    public JointSpring suspensionSpring = new() { spring = 35000f, damper = 4500f, targetPosition = 0.5f };
-    public WheelFrictionCurve forwardFriction = new() { extremumSlip = 0.4f, extremumValue = 1f, asymptoteSlip = 0.8f, asymptoteValue = 0.5f, stiffness = 1f };
-    public WheelFrictionCurve sidewaysFriction = new() { extremumSlip = 0.2f, extremumValue = 1f, asymptoteSlip = 0.5f, asymptoteValue = 0.75f, stiffness = 1f };
-    public bool isGrounded => false;
+    public JointSpring suspensionSpring = new() { spring = 35000f, targetPosition = 0.5f };
+    public WheelFrictionCurve forwardFriction = new() { stiffness = 1f };
+    public WheelFrictionCurve sidewaysFriction = new() { stiffness = 1f };
 }
 
 public class Rigidbody : Component
 {
-    public float mass = 1f, drag, angularDrag = 0.05f;
+    public float mass = 1f;
     public Vector3 velocity, angularVelocity, centerOfMass;
-    public bool isKinematic, useGravity = true;
-    public RigidbodyInterpolation interpolation;
+    public bool isKinematic;
     public Vector3 force; // sum of AddForce since the last FixedUpdate pass (cleared by EngineLoop)
-    public Vector3 position { get => transform.position; set => transform.position = value; }
-    public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => this.force += force;
-    public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => this.force += force;
-    public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
-    public void MovePosition(Vector3 position) => transform.position = position;
-    public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-}
-
-public struct Ray
-{
-    public Vector3 origin, direction;
-    public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
 }
 
 public struct RaycastHit
@@ -134,23 +94,6 @@ public struct RaycastHit
     public float distance;
     public Collider collider;
     public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-    public Transform transform => collider != null ? collider.transform : null;
-}
-
-public struct LayerMask
-{
-    private static readonly string[] Names = new string[32];
-    static LayerMask() { Names[0] = "Default"; Names[6] = "Props"; Names[8] = "Room"; Names[11] = "Colliders"; Names[30] = "Vehicle"; }
-    public int value;
-    public static implicit operator int(LayerMask m) => m.value;
-    public static implicit operator LayerMask(int v) => new() { value = v };
-    public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
-    public static int GetMask(params string[] layerNames)
-    {
-        int m = 0;
-        foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-        return m;
-    }
 }
 
 public static class Physics
@@ -179,8 +122,6 @@ public static class Physics
         hits.Sort((a, b) => a.distance.CompareTo(b.distance));
         return hits.ToArray();
     }
-    public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = -5, Q queryTriggerInteraction = Q.UseGlobal) =>
-        RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = -5, Q queryTriggerInteraction = Q.UseGlobal)
     {
@@ -188,10 +129,6 @@ public static class Physics
         hitInfo = all.Length > 0 ? all[0] : default;
         return all.Length > 0;
     }
-    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = -5, Q queryTriggerInteraction = Q.UseGlobal) =>
-        Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-    public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = -5, Q queryTriggerInteraction = Q.UseGlobal) =>
-        Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
     public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -5, Q queryTriggerInteraction = Q.UseGlobal) =>
         Linecast(start, end, out _, layerMask, queryTriggerInteraction);

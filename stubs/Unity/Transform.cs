@@ -1,12 +1,11 @@
 // Stand-in for the Unity engine's Transform (not the real engine): hierarchy, local and world pose, point and vector conversions.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine;
 
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal Transform _parent;
     internal readonly List<Transform> children = new();
@@ -18,9 +17,6 @@ public class Transform : Component, IEnumerable
 
     public Transform parent { get => _parent; set => SetParent(value, true); }
     public Transform root => _parent == null ? this : _parent.root;
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
-    public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
     internal IEnumerable<Transform> Tree() => children.ToList().SelectMany(c => c.Tree()).Prepend(this);
     internal void Attach(Transform p) { _parent?.children.Remove(this); _parent = p; p?.children.Add(this); }
@@ -65,9 +61,7 @@ public class Transform : Component, IEnumerable
         set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
     }
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-    public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
     public Vector3 forward => rotation * new Vector3(0, 0, 1);
-    public Vector3 right => rotation * new Vector3(1, 0, 0);
     public Vector3 up => rotation * new Vector3(0, 1, 0);
 
     public Vector3 lossyScale
@@ -101,8 +95,6 @@ public class Transform : Component, IEnumerable
         Vector3 v = _parent == null ? p : _parent.InverseTransformVector(p);
         return Div(Quaternion.Inverse(localRotation) * v, localScale);
     }
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
     public Matrix4x4 localToWorldMatrix
     {
@@ -115,7 +107,6 @@ public class Transform : Component, IEnumerable
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-    public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
 
     public bool IsChildOf(Transform parent)
     {
