@@ -112,41 +112,30 @@ public class CartTests
     public void Driving_the_cart()
     {
         using Peer host = WithCart();
-        host.Send("time 0.7", "use DriverSeatTrigger", "wait 0.1");
-        string cart = host.Line("VEHICLE");
+        string cart = host.Line("VEHICLE", "time 0.7", "use DriverSeatTrigger", "wait 0.1");
         Assert.Equal(("true", "on", "2.50/3.50"), (Value(cart, "ignition"), Value(cart, "lights"), Value(cart, "grip")));
-        host.Send("stick 1 1", "wait 0.5");
-        cart = host.Line("VEHICLE");
+        cart = host.Line("VEHICLE", "stick 1 1", "wait 0.5");
         // maxTorque = 1000 kg × (10 / 2.5) × 0.36 / 4 × 1.6 = 576, ramping at 1.5 × 576 a second.
         Assert.Equal(("Park", "true", 432f, 1.5f), (Value(cart, "gear"), Value(cart, "drive"), Number(cart, "motor"), Number(cart, "steer")));
         host.Send("key t", "wait 0.1");
         host.WaitFor("TIP: Golf Cart: The turbo doesn't fit the golf cart.");
         Assert.Equal(0f, Number(host.Line("VEHICLE"), "stress"));
-        host.Send("speed 8", "wait 0.3");
-        Assert.Equal(384f, Number(host.Line("VEHICLE"), "motor"));
-        host.Send("speed 20", "wait 0.05");
-        Assert.Equal(10.8f, Number(host.Line("VEHICLE"), "speed"));
-        host.Send("stick 0 -1", "speed 3", "wait 0.05");
-        Assert.Equal(2000f, Number(host.Line("VEHICLE"), "brakeTorque"));
-        host.Send("speed 0", "wait 0.1");
-        Assert.Equal("Park", Value(host.Line("VEHICLE"), "gear"));
-        host.Send("wait 0.3");
-        Assert.Equal("Reverse", Value(host.Line("VEHICLE"), "gear"));
-        host.Send("stick 0 0", "speed 1", "wait 0.05");
-        cart = host.Line("VEHICLE");
+        Assert.Equal(384f, Number(host.Line("VEHICLE", "speed 8", "wait 0.3"), "motor"));
+        Assert.Equal(10.8f, Number(host.Line("VEHICLE", "speed 20", "wait 0.05"), "speed"));
+        Assert.Equal(2000f, Number(host.Line("VEHICLE", "stick 0 -1", "speed 3", "wait 0.05"), "brakeTorque"));
+        Assert.Equal("Park", Value(host.Line("VEHICLE", "speed 0", "wait 0.1"), "gear"));
+        Assert.Equal("Reverse", Value(host.Line("VEHICLE", "wait 0.3"), "gear"));
+        cart = host.Line("VEHICLE", "stick 0 0", "speed 1", "wait 0.05");
         Assert.Equal((250f, 0f), (Number(cart, "brakeTorque"), Number(cart, "steer")));
-        host.Send("leave", "wait 0.05");
-        Assert.Equal("false", Value(host.Line("VEHICLE"), "ignition"));
+        Assert.Equal("false", Value(host.Line("VEHICLE", "leave", "wait 0.05"), "ignition"));
     }
 
     [Fact]
     public void Lights_come_on_only_when_it_is_dark()
     {
         using Peer host = WithCart();
-        host.Send("time 0.3", "use DriverSeatTrigger", "wait 0.1");
-        Assert.Equal("off", Value(host.Line("VEHICLE"), "lights"));
-        host.Send("leave", "weather Foggy", "wait 1", "use DriverSeatTrigger", "wait 0.1");
-        Assert.Equal("on", Value(host.Line("VEHICLE"), "lights"));
+        Assert.Equal("off", Value(host.Line("VEHICLE", "time 0.3", "use DriverSeatTrigger", "wait 0.1"), "lights"));
+        Assert.Equal("on", Value(host.Line("VEHICLE", "leave", "weather Foggy", "wait 1", "use DriverSeatTrigger", "wait 0.1"), "lights"));
     }
 
     [Fact]
@@ -168,8 +157,7 @@ public class CartTests
     public void On_the_magnet_the_cart_keeps_the_Cruisers_margins()
     {
         using Peer host = WithCart();
-        host.Send("orbit", "magnet", "wait 1.5");
-        string cart = host.Line("VEHICLE");
+        string cart = host.Line("VEHICLE", "orbit", "magnet", "wait 1.5");
         // Turned side-on (yaw 90), its front reach is its half width 0.6 against the Cruiser's 1.25:
         // -20.4 + 1.25 - 0.6.
         Assert.Equal(("true", 90f), (Value(cart, "magnet"), Number(cart, "yaw")));
@@ -180,13 +168,10 @@ public class CartTests
     public void A_tipped_cart_rights_itself_after_a_moment()
     {
         using Peer host = WithCart();
-        host.Send("cart 5 0 -30 30 90", "wait 1.4");
-        Assert.Equal(90f, Number(host.Line("VEHICLE"), "tilt"));
-        host.Send("wait 1.2");
-        string cart = host.Line("VEHICLE");
+        Assert.Equal(90f, Number(host.Line("VEHICLE", "cart 5 0 -30 30 90", "wait 1.4"), "tilt"));
+        string cart = host.Line("VEHICLE", "wait 1.2");
         Assert.Equal((0f, 30f), (Number(cart, "tilt"), Number(cart, "yaw")));
         Assert.Equal(0.4f, Position(cart)[1], 2);
-        host.Send("menu Self-righting off", "cart 5 0 -30 30 90", "wait 3");
-        Assert.Equal(90f, Number(host.Line("VEHICLE"), "tilt"));
+        Assert.Equal(90f, Number(host.Line("VEHICLE", "menu Self-righting off", "cart 5 0 -30 30 90", "wait 3"), "tilt"));
     }
 }

@@ -81,8 +81,9 @@ internal sealed class Peer : IDisposable
 
     public List<string> Show() => Until("END", "show");
 
-    /// <summary>The first line of the show that starts with the text.</summary>
-    public string Line(string start) => Show().First(l => l.TrimStart().StartsWith(start));
+    /// <summary>The first line of the show that starts with the text; the commands before it go in the same batch.</summary>
+    public string Line(string start, params string[] first) =>
+        Until("END", first.Append("show").ToArray()).First(l => l.TrimStart().StartsWith(start));
 
     /// <summary>The word after the key in a show line; a position comes back as "(x, y, z)".</summary>
     public static string Value(string line, string key)

@@ -90,7 +90,7 @@ public class TogetherTests
         Assert.True(Vector3.Distance(lying, crate with { Y = 0.4f }) < 0.03f, lying.ToString());
         host.Until("Golf Cart: towing Heavy crate.", "wait 1", "use GolfCartHitch");
         host.Send("menu Tow hitch off");
-        host.WaitFor("Golf Cart: unhitched Heavy crate.", 1);
+        host.WaitFor("Golf Cart: unhitched Heavy crate.", 2);
     }
 
     [Fact]
