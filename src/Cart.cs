@@ -620,10 +620,11 @@ public class Cart : MonoBehaviour
 		if (item == null) return;
 
 		// Picked up or despawned: let go locally without a drop. The host sends the official
-		// unhitch.
+		// unhitch at once, so the load isn't hitched again when it is put down.
 		if (item.isHeld || Tow.Carried(item) || item.NetworkObject == null || !item.NetworkObject.IsSpawned)
 		{
 			Detach(false, Vector3.zero);
+			if (Net.IsHost) { ApplyHitch(0, false, Vector3.zero); Net.BroadcastHitch(this, false, Vector3.zero); }
 			return;
 		}
 		if (item.parentObject != _towHolder) item.parentObject = _towHolder;

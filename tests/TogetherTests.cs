@@ -91,6 +91,9 @@ public class TogetherTests
         host.Until("Golf Cart: towing Heavy crate.", "wait 1", "use GolfCartHitch");
         host.Send("menu Tow hitch off");
         host.WaitFor("Golf Cart: unhitched Heavy crate.", 2);
+        host.Until("Golf Cart: towing Heavy crate.", "menu Tow hitch on", "wait 1", "use GolfCartHitch");
+        host.Until("Golf Cart: unhitched Heavy crate.", "grab");
+        Assert.Contains("open \"Hitch Heavy crate : [E]\"", Line(host.Until("END", "drop", "wait 1", "show"), "GolfCartHitch"));
     }
 
     [Fact]
