@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Numerics;
@@ -12,12 +11,10 @@ public class TogetherTests
 {
     private static string Line(List<string> show, string text) => show.Single(l => l.Contains(text));
 
-    private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
-
     private static Vector3 Pos(string line)
     {
-        string[] v = line.Split(" pos (")[1].Split(')')[0].Split(", ");
-        return new Vector3(F(v[0]), F(v[1]), F(v[2]));
+        float[] v = Peer.Position(line);
+        return new Vector3(v[0], v[1], v[2]);
     }
 
     [Fact]
