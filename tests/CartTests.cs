@@ -7,8 +7,6 @@ namespace GolfCart.Tests;
 
 public class CartTests
 {
-    private const string Config = "BepInEx/config/zenlebex.lethalcompany.golfcart.cfg";
-
     private static Peer WithCart(string dir = null, params string[] more)
     {
         Peer host = Host(dir, more);

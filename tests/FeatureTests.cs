@@ -10,8 +10,6 @@ namespace GolfCart.Tests;
 
 public class FeatureTests
 {
-    private const string Config = "BepInEx/config/zenlebex.lethalcompany.golfcart.cfg";
-
     private static string Menu(Peer p, string entry) => p.Until("MENU", "menu " + entry).Last();
 
     private static Peer Driving(Peer p, params string[] buy)

@@ -17,6 +17,7 @@ internal sealed class Peer : IDisposable
     private readonly List<string> _lines = new();
     private int _read;
     public readonly string Dir;
+    public const string Config = "BepInEx/config/zenlebex.lethalcompany.golfcart.cfg";
 
     public Peer(string dir, params string[] args)
     {

@@ -98,7 +98,7 @@ public class TogetherTests
     {
         string dir = Peer.NewDir();
         Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "zenlebex.lethalcompany.golfcart.cfg"), "[Cart (host)]\nTop speed = 12\n");
+        File.WriteAllText(Path.Combine(dir, Peer.Config), "[Cart (host)]\nTop speed = 12\n");
         using var host = Peer.Host(dir);
         using var client = host.Join();
         client.WaitFor("Golf Cart: host settings: top 12 m/s, reverse 4, basket 12, self-righting True");
