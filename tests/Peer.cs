@@ -50,11 +50,8 @@ internal sealed class Peer : IDisposable
 
     public List<string> All { get { lock (_lines) return _lines.ToList(); } }
 
-    public void Send(params string[] lines)
-    {
-        foreach (string l in lines) _process.StandardInput.WriteLine(l);
-        _process.StandardInput.Flush();
-    }
+    /// <summary>The lines go in one write, so the game reads them in the same frame.</summary>
+    public void Send(params string[] lines) => _process.StandardInput.Write(string.Concat(lines.Select(l => l + "\n")));
 
     /// <summary>The next line from here on that holds the text; fails after the time.</summary>
     public string WaitFor(string text, double seconds = 30)
