@@ -36,6 +36,8 @@ internal sealed class Peer : IDisposable
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
         WaitFor("READY");
+        // What came before READY (a joining player's first settings, say) is still there to wait for.
+        _read = 0;
     }
 
     public static string NewDir() => Path.Combine(Path.GetTempPath(), "golfcart-tests", Guid.NewGuid().ToString("N"));
