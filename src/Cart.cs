@@ -77,8 +77,8 @@ public class Cart : MonoBehaviour
 			foreach (var t in markers.GetComponentsInChildren<Transform>(true))
 				if (t.name == "M_Wheel_" + side) { axle += t.position; wheels++; }
 		if (wheels > 0) axle /= wheels;
-		comLocal = vc.transform.InverseTransformPoint(
-			new Vector3(0f, axle.y + 0.1f, axle.z)); // a touch above the axle, between the wheels
+		comLocal = vc.transform.InverseTransformPoint(axle + Vector3.up * 0.1f); // a touch above the axle
+		comLocal.x = 0f; // between the wheels
 	}
 
 	private void Awake()

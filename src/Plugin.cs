@@ -467,7 +467,7 @@ internal static class Patches
         // The tip is shown to rear riders and to anyone within 12 m.
         if (HUDManager.Instance != null && cart != null
             && (cart.LocalRear >= 0
-                || Vector3.Distance(Cart.Local.transform.position, __instance.transform.position) < 12f))
+                || Cart.Local != null && Vector3.Distance(Cart.Local.transform.position, __instance.transform.position) < 12f))
             HUDManager.Instance.DisplayTip("Golf Cart", "The cart broke down.");
     }
 }
