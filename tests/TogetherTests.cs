@@ -24,7 +24,7 @@ public class TogetherTests
         host.Until("END", "credits 600", "buy golf cart", "show");
         using var a = host.Join();
         using var b = host.Join();
-        a.Until("USE GolfCartRearSeat0", "go 0 0 -24", "use GolfCartRearSeat0");
+        a.Until("USE GolfCartRearSeat0", "go 0 0 -24", "wait 0.2", "use GolfCartRearSeat0");
         foreach (Peer p in new[] { host, a, b })
         {
             List<string> show = p.Until("END", "wait 0.5", "show");
@@ -39,7 +39,7 @@ public class TogetherTests
         Assert.Contains("GolfCartRearSeat0 closed", Line(host.Until("END", "wait 0.5", "show"), "TRIGGER GolfCartRearSeat0"));
         a.Until("AT", "go 0 0 -30");
         Assert.Contains("GolfCartRearSeat0 open", Line(host.Until("END", "wait 1", "show"), "TRIGGER GolfCartRearSeat0"));
-        b.Until("USE GolfCartRearSeat1", "go 0 0 -24", "use GolfCartRearSeat1");
+        b.Until("USE GolfCartRearSeat1", "go 0 0 -24", "wait 0.2", "use GolfCartRearSeat1");
         Assert.Contains("GolfCartRearSeat1 closed", Line(host.Until("END", "wait 0.5", "show"), "TRIGGER GolfCartRearSeat1"));
         b.Dispose();
         Assert.Contains("GolfCartRearSeat1 open", Line(host.Until("END", "wait 1", "show"), "TRIGGER GolfCartRearSeat1"));
