@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.Rendering.HighDefinition;
 
 namespace GolfCart;

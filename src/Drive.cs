@@ -1,6 +1,5 @@
 using System.Linq;
 using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

@@ -1,7 +1,5 @@
 using System.Linq;
-using BepInEx.Configuration;
 using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace GolfCart;

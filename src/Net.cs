@@ -3,7 +3,6 @@ using HarmonyLib;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.InputSystem.UI;
 
 namespace GolfCart
 {

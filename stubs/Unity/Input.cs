@@ -62,8 +62,3 @@ namespace UnityEngine.InputSystem
         }
     }
 }
-
-namespace UnityEngine.InputSystem.UI
-{
-    public class InputSystemUIInputModule : MonoBehaviour { }
-}
