@@ -172,9 +172,8 @@ public class Cart : MonoBehaviour
 	/// <summary>A seat is yours to sit on only while nobody else holds it.</summary>
 	internal void RefreshSeats()
 	{
-		// With no local player this value equals NoOne, so a seat then shows as usable only while
-		// it is empty.
-		var me = Local != null ? Local.playerClientId : unchecked((ulong)-1);
+		// With no local player, a seat shows as usable only while it is empty.
+		var me = Local != null ? Local.playerClientId : NoOne;
 		for (int i = 0; i < 2; i++)
 			if (Rear[i] != null)
 				Rear[i].interactable = !Vc.carDestroyed && (RearSeat[i] == NoOne || RearSeat[i] == me);

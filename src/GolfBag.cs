@@ -84,7 +84,7 @@ internal static class GolfBag
             scan.subText = $"Value: ${Value}";
             scan.scrapValue = Value;
 
-            var donorProp = (GrabbableObject)body.GetComponent<PhysicsProp>();
+            var donorProp = body.GetComponent<PhysicsProp>();
             // This is a copy, so the donor engine's own Item is left unchanged.
             item = Object.Instantiate(donorProp.itemProperties);
             item.name = "CompanyGolfBag";
