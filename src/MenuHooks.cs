@@ -169,12 +169,12 @@ internal static class MenuHooks
         // Ownership is required again here because the cart is moved directly on this machine.
         if (BringBlocked() != null) return null;
         Cart cart = Any();
-        Transform ma = Player().transform;
-        Vector3 forward = Vector3.ProjectOnPlane(ma.forward, Vector3.up).normalized;
+        Transform me = Player().transform;
+        Vector3 forward = Vector3.ProjectOnPlane(me.forward, Vector3.up).normalized;
         // The spot is 4 m ahead and 0.6 m up. The ray starts 3.6 m above the feet and reaches 10
         // m, so it finds ground from there down to 6.4 m below the feet. With no hit, the raised
         // spot is kept.
-        Vector3 spot = ma.position + forward * 4f + Vector3.up * 0.6f;
+        Vector3 spot = me.position + forward * 4f + Vector3.up * 0.6f;
         if (Physics.Raycast(spot + Vector3.up * 3f, Vector3.down, out RaycastHit hit,
                 10f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
             spot = hit.point + Vector3.up * 0.6f;

@@ -344,12 +344,12 @@ internal static class Patches
         // This is the angle between the cart's yaw heading and the direction facing away from the
         // magnet. Outside 47–133°, yaw is nudged by 46 − angle before snapping. Example: 30° adds
         // 16°.
-        float num = Vector3.Angle(Quaternion.Euler(0f, t.eulerAngles.y, 0f) * Vector3.forward, -sor.magnetPoint.forward);
+        float angle = Vector3.Angle(Quaternion.Euler(0f, t.eulerAngles.y, 0f) * Vector3.forward, -sor.magnetPoint.forward);
         Vector3 euler = t.eulerAngles;
-        if (num < 47f || num > 133f)
+        if (angle < 47f || angle > 133f)
         {
-            if (euler.y < 0f) euler.y -= 46f - num;
-            else euler.y += 46f - num;
+            if (euler.y < 0f) euler.y -= 46f - angle;
+            else euler.y += 46f - angle;
         }
         // Yaw and roll are snapped to multiples of 90, so 100 becomes 90. Pitch gets a random ±5°
         // tilt.
@@ -367,14 +367,14 @@ internal static class Patches
         if (point.y >= box.bounds.extents.y) point.y -= box.bounds.extents.y / 2f;
         else if (point.y <= box.bounds.extents.y * 0.4f) point.y += box.bounds.extents.y / 2f;
         point = sor.magnetPoint.position - point;
-        Vector3 scope = t.lossyScale;
+        Vector3 scale = t.lossyScale;
         Vector3 localCenter = t.InverseTransformPoint(box.transform.TransformPoint(box.center));
         // The box size is expressed in the root's units, so no root scale component may be zero.
-        Vector3 localSize = Vector3.Scale(box.size, Div(box.transform.lossyScale, scope));
+        Vector3 localSize = Vector3.Scale(box.size, Div(box.transform.lossyScale, scale));
         // The Cruiser's own margins (2.5 up, 20.4 back), shifted by the difference between
         // the Cruiser's box and this cart's, and by the difference in drop below the root.
-        float z = -20.4f + FrontZ(target, Registry.CruiserBoundsCenter, Registry.CruiserBoundsSize, scope)
-                     - FrontZ(target, localCenter, localSize, scope);
+        float z = -20.4f + FrontZ(target, Registry.CruiserBoundsCenter, Registry.CruiserBoundsSize, scale)
+                     - FrontZ(target, localCenter, localSize, scale);
         float y = 2.5f - Registry.CruiserDrop + Drop(vc);
         // The margins act as limits: the result is no greater than z and no less than y.
         point.z = Mathf.Min(z, point.z);
