@@ -9,12 +9,12 @@ namespace GolfCart
     // Multiplayer, host-authoritative.
     //
     //   client -> host : Hello  a new joiner asks for the full state   MsgHello
-    //   host -> all    : Cfg   the shop's settings                      MsgConfig  (on connect, and on a change)
+    //   host -> all    : Cfg   the host's cart settings                 MsgConfig  (on connect, and on a change)
     //   client -> host : Seat / Unseat                                  MsgSeatReq
-    //   host -> all    : Seats which networkID sits where               MsgSeats   (on a change, and to a new joiner)
+    //   host -> all    : Seats which player sits where                  MsgSeats   (on a change, and to a new joiner)
     //   client -> host : Hitch  the item to tow                         MsgHitchReq
     //   host -> all    : Hitch  what the cart tows                      MsgHitch   (on a change, and to a new joiner)
-    //   host -> all    : Dazzle  a flashbang blinded a mob              MsgDazzle
+    //   host -> all    : Dazzle  the headlights stunned a mob           MsgDazzle
     //
     // A packet carries the cart as its NetworkObjectId.
     internal static class Net
